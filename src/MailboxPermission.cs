@@ -42,12 +42,10 @@ namespace ObveLix
                         PermissionResult |= PermCount.ChangePermission;
                         break;
                     case "SendAs":
-                        // SendAs and SendBehalf assign instead of OR-ing, so they clear any bits
-                        // set before them; "FullAccess, SendAs" gives 32, not 33.
-                        PermissionResult = PermCount.SendAs;
+                        PermissionResult |= PermCount.SendAs;
                         break;
                     case "SendBehalf":
-                        PermissionResult = PermCount.sendbehalf;
+                        PermissionResult |= PermCount.sendbehalf;
                         break;
                 }
             }
