@@ -328,7 +328,8 @@ namespace SqlServerStandIn
         /// </summary>
         private static void NumberRow(BinaryWriter w, int iNumber)
         {
-            w.Write(new byte[] { 0x81, 1, 0, 0, 0, 0, 0, 0, 0, 0x26, 4, 0 });
+            // A nullable column, so that SqlClient reads the value with its length before it.
+            w.Write(new byte[] { 0x81, 1, 0, 0, 0, 0, 0, 1, 0, 0x26, 4, 0 });
             w.Write(new byte[] { 0xD1, 4 });
             w.Write(iNumber);
             Done(w, 0xFF, 0x0011, 0xC1, 1);
