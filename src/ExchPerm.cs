@@ -50,6 +50,10 @@ namespace ObveLix
                 Int32 sqlScanId = -1;
 
                 string strDatapass = Common.DecyptString(m_strDatabasePassword);
+                CSqlDataBase objServerDB = new CSqlDataBase(m_strDataBaseServerIP, m_strDatabaseUserName, strDatapass, bAuthentication);
+                objServerDB.CreateDatabase(m_strDatabaseName);
+                objServerDB.CreateTable();
+                objServerDB.CloseConnection();
                 CSqlDataBase objDB = new CSqlDataBase(m_strDatabaseName, m_strDataBaseServerIP, m_strDatabaseUserName, strDatapass, bAuthentication, m_nQueryTimeOut, m_iConnTimeOut);
                 m_objSqlitedb.OpenConnection(strSqlitePath);
                 string filename = CSqlDataBase.AlterUrlToFileName(CSqlDataBase.ExecutionPath);

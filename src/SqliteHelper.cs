@@ -91,8 +91,13 @@ namespace ObveLix
             return (true);
         }
 
+        /// <summary>
+        /// Creates tblmainExch for the permission rows that the audit database refuses, in the
+        /// order ExchPerm supplies them; a file that already has it keeps its rows.
+        /// </summary>
         private void CreateTable()
         {
+            ExecuteQuery("CREATE TABLE IF NOT EXISTS tblmainExch (MAILBOXNAME TEXT, USERNAME TEXT, PERM INTEGER, ACCESSTYPE INTEGER, INHERIT INTEGER, RESERVE1 TEXT, RESERVE2 TEXT, RESERVE3 TEXT)");
         }
         #region networkfunctionality
         /// <summary>
@@ -107,6 +112,7 @@ namespace ObveLix
                 // Turning off synchronous writes and keeping the journal in memory speeds up
                 // inserts, but a crash can lose or corrupt recent data.
                 ExecuteQuery("PRAGMA synchronous = off;PRAGMA journal_mode = MEMORY; ");
+                CreateTable();
             }
             catch (Exception e)
             {
