@@ -48,10 +48,6 @@ namespace System.Management.Automation
         }
         public object ImmediateBaseObject { get; }
         public Dictionary<string, PSPropertyInfo> Properties { get; } = new Dictionary<string, PSPropertyInfo>(StringComparer.OrdinalIgnoreCase);
-        public override string ToString()
-        {
-            return ImmediateBaseObject.ToString();
-        }
     }
 }
 
@@ -83,11 +79,9 @@ namespace System.Management.Automation.Runspaces
         public WSManConnectionInfo(Uri objUri, string strShellUri, PSCredential objCredential)
         {
             ConnectionUri = objUri;
-            ShellUri = strShellUri;
             Credential = objCredential;
         }
         public Uri ConnectionUri { get; }
-        public string ShellUri { get; }
         public PSCredential Credential { get; }
         public AuthenticationMechanism AuthenticationMechanism { get; set; }
         public int MaximumConnectionRedirectionCount { get; set; }
