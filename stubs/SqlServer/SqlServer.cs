@@ -205,7 +205,7 @@ namespace SqlServerStandIn
             string strProcedure = iNameLength == 0xFFFF ? "#" + objReader.ReadUInt16() : Unicode(objReader, iNameLength);
             objReader.ReadUInt16();
             List<string> objParameters = new List<string>();
-            string strFirst = null;
+            string strFirst = "";
             while (objReader.BaseStream.Position < objReader.BaseStream.Length)
             {
                 string strName = Unicode(objReader, objReader.ReadByte());
@@ -220,10 +220,10 @@ namespace SqlServerStandIn
             lock (lockThis)
             {
                 int iNumber;
-                if (!m_objNumbers.TryGetValue(strFirst ?? "", out iNumber))
+                if (!m_objNumbers.TryGetValue(strFirst, out iNumber))
                 {
                     iNumber = m_objNumbers.Count + 1;
-                    m_objNumbers.Add(strFirst ?? "", iNumber);
+                    m_objNumbers.Add(strFirst, iNumber);
                 }
                 return iNumber;
             }
