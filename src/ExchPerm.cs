@@ -80,7 +80,7 @@ namespace ObveLix
                                 if (Values.Contains("m_strUserID") && Values.Contains("m_strPass"))
                                 { 
                                     m_strMailboxusername = key.GetValue("m_strUserID").ToString();
-                                    m_strMailboxpassword = Common.DecyptString(key.GetValue("m_strPass").ToString());
+                                    m_strMailboxpassword = key.GetValue("m_strPass").ToString();
                                     if(m_strMailboxpassword == "0" || m_strMailboxpassword == "" || m_strMailboxpassword == null)
                                     {
                                         objDB.WriteErrorLog1("After Register pass entrypt value is NULL");
@@ -277,7 +277,7 @@ namespace ObveLix
 
                                 foreach (PSObject resultSob in resultsSob)
                                 {
-                                    string strMailboxName = resultSob.Properties["Name"].Value.ToString();
+                                    string strMailboxName = resultSob.Properties["Name"].Value.ToString().Replace("'", "''");
                                     PSObject TestObjResult = resultSob.Properties["GrantSendOnBehalfTo"].Value as PSObject;
                                     string strCheckResult = TestObjResult.ImmediateBaseObject.ToString();
                                     string strDelegateUserName = string.Empty;
@@ -290,7 +290,6 @@ namespace ObveLix
                                     foreach (object TestObjResult1 in TestArrayResult)
                                     {
                                         strDelegateUserName = TestObjResult1.ToString();
-                                        strMailboxName = strMailboxName.Replace("'", "''");
                                         if (ObjDictMailbox.ContainsKey(strMailboxName))
                                         {
                                             ObjDictMailbox.TryGetValue(strMailboxName, out iMvalve);

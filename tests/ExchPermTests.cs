@@ -83,7 +83,7 @@ namespace ObveLix.Tests
             List<string> objMain = objLog.Select(l => Regex.Match(l, @"^INSERT INTO tblmainExch .* VALUES\((\d+), (\d+), (\d+), \d, \d, 1, N'"))
                 .Where(m => m.Success).Select(m => m.Groups[1].Value + "|" + m.Groups[2].Value + "|" + m.Groups[3].Value).ToList();
             Assert.Equal(new[] { objMailboxes["Box A"] + "|" + objUsers["ann"] + "|1", objMailboxes["Box B"] + "|" + objUsers["Bob"] + "|32",
-                objMailboxes["Box C"] + "|" + objUsers["Cid"] + "|64" }, objMain);
+                objMailboxes["Box O''C"] + "|" + objUsers["Cid"] + "|64", objMailboxes["Box O''C"] + "|" + objUsers["Dee"] + "|64" }, objMain);
 
             foreach (string strTable in new[] { "tblmailboxDetailExch", "tblusersDetailExch", "tblmainExch" })
             {
@@ -96,7 +96,7 @@ namespace ObveLix.Tests
         {
             Assert.Equal("", Scan("Right-Pass", "Wrong-Pass"));
             Assert.True(ExchPerm.m_bPreserveLocaldb);
-            Assert.Equal(new[] { "Box A|ann|1", "Box B|Bob|32", "Box C|Cid|64" }, LocalRows(m_strSqlite));
+            Assert.Equal(new[] { "Box A|ann|1", "Box B|Bob|32", "Box O'C|Cid|64", "Box O'C|Dee|64" }, LocalRows(m_strSqlite));
         }
 
         [Fact]
