@@ -318,13 +318,13 @@ namespace ObveLix
                                         "END " +
                                         "SELECT @SCAN_ID " +
                                     "END";
-                // Any failure in the sequence above is swallowed, so the steps after the failing
-                // one are skipped without notice.
                 objSQLCommand.CommandText = m_strSQLQuery;
                 objSQLCommand.ExecuteNonQuery();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                m_strErrMsg = ex.Message;
+                WriteErrorLog(m_strErrMsg);
             }
         }
         #endregion stored procedure

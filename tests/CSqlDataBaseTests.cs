@@ -24,6 +24,8 @@ namespace ObveLix.Tests
 
                 CSqlDataBase objRefused = new CSqlDataBase("AuditDb", strServer, "auditor", "Wrong-Pass", false, 30, 15);
                 Assert.Contains("Login failed for user 'auditor'", objRefused.m_strErrMsg);
+                objRefused.CreateTable();
+                Assert.Contains("open and available Connection", objRefused.m_strErrMsg);
                 Assert.False(objRefused.ExecuteQuery("delete from tblmainExch"));
             }
             finally
