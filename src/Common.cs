@@ -70,7 +70,7 @@ namespace ObveLix
             {
                 outText = urlString.Substring(urlString.IndexOf("://") + 3);
             }
-            outText = outText.Replace("/", "");
+            outText = outText.Replace("/", "").Replace(":", "").Replace("?", "");
             return outText;
         }
         public static string ExecutionPath

@@ -44,6 +44,7 @@ namespace ObveLix.Tests
         public void AlterUrlToFileNameCutsSchemeAndFileName()
         {
             Assert.Equal("ps.outlook.comPowerShell-LiveID", Common.AlterUrlToFileName("https://ps.outlook.com/PowerShell-LiveID"));
+            Assert.Equal("ps.outlook.com443PowerShell-LiveIDPSVersion=2.0", Common.AlterUrlToFileName("https://ps.outlook.com:443/PowerShell-LiveID?PSVersion=2.0"));
             Assert.Equal(@"C:\Program Files\Auditor", CSqlDataBase.AlterUrlToFileName(@"C:\Program Files\Auditor\Auditor.exe"));
         }
     }
