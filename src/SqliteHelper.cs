@@ -32,8 +32,7 @@ namespace ObveLix
         {
             if (disposing)
             {
-                // Throws if no connection was ever created, because sql_con is still null.
-                sql_con.Dispose();
+                sql_con?.Dispose();
 
             }
         }
@@ -78,6 +77,7 @@ namespace ObveLix
         {
             try
             {
+                sql_cmd?.Dispose();
                 sql_cmd = sql_con.CreateCommand();
                 sql_cmd.CommandText = txtQuery;
                 sql_cmd.ExecuteNonQuery();
