@@ -22,7 +22,7 @@ namespace ObveLix
         static Int32 iMailBoxId = 1;
         static Int32 iUserId = 1;
 
-        static Int32 iMvalve = 1;
+        static Int32 iMvalue = 1;
         static Int32 iUvalue = 1;
 
         public static bool m_bPreserveLocaldb { get; private set; }
@@ -138,16 +138,16 @@ namespace ObveLix
                                     strMailboxName = strMailboxName.Replace("'", "''");
                                     if (ObjDictMailbox.ContainsKey(strMailboxName))
                                     {
-                                        ObjDictMailbox.TryGetValue(strMailboxName, out iMvalve);
+                                        ObjDictMailbox.TryGetValue(strMailboxName, out iMvalue);
                                     }
                                     else
                                     {
-                                        iMvalve = iMailBoxId++;
-                                        strSql = String.Format(@"INSERT INTO tblmailboxDetailExch ([MAILBOXNAME], [ID], [SCAN_ID], [SCAN_TIME]) VALUES( N'{0} ', {1}, {2},  N'{3} ')", strMailboxName, iMvalve, sqlScanId, scan_time); 
+                                        iMvalue = iMailBoxId++;
+                                        strSql = String.Format(@"INSERT INTO tblmailboxDetailExch ([MAILBOXNAME], [ID], [SCAN_ID], [SCAN_TIME]) VALUES( N'{0} ', {1}, {2},  N'{3} ')", strMailboxName, iMvalue, sqlScanId, scan_time); 
                                         objDB.ExecuteQuery(strSql);
-                                        ObjDictMailbox.Add(strMailboxName, iMvalve);
+                                        ObjDictMailbox.Add(strMailboxName, iMvalue);
                                     }
-                                    int sqlMailboxId = iMvalve;
+                                    int sqlMailboxId = iMvalue;
 
                                     if (strUser.LastIndexOf("@") != -1)
                                     {
@@ -175,17 +175,17 @@ namespace ObveLix
                                     if (!(objDB.ExecuteQuery(strSql)))
                                     {
                                         m_bPreserveLocaldb = true;
-                                        List<string> q = new List<string>();
-                                        q.Add(strMailboxName);
-                                        q.Add(strUser);
-                                        q.Add(intPermission.ToString());
-                                        q.Add(strAcType);
-                                        q.Add(strInherit);
-                                        q.Add(string.Empty);
-                                        q.Add(string.Empty);
-                                        q.Add(string.Empty);
-                                        string L = "'" + string.Join("','", q) + "'";
-                                        m_objSqlitedb.InsertIntoDb("tblmainExch", L);
+                                        List<string> lstColValues = new List<string>();
+                                        lstColValues.Add(strMailboxName);
+                                        lstColValues.Add(strUser);
+                                        lstColValues.Add(intPermission.ToString());
+                                        lstColValues.Add(strAcType);
+                                        lstColValues.Add(strInherit);
+                                        lstColValues.Add(string.Empty);
+                                        lstColValues.Add(string.Empty);
+                                        lstColValues.Add(string.Empty);
+                                        string strColValues = "'" + string.Join("','", lstColValues) + "'";
+                                        m_objSqlitedb.InsertIntoDb("tblmainExch", strColValues);
                                     }
                                 }
                                 results.Clear();
@@ -205,43 +205,43 @@ namespace ObveLix
 
                                 foreach (PSObject resultR in resultsR)
                                 {
-                                    string strUser = resultR.Properties["Identity"].Value.ToString();
-                                    string strMailboxName = resultR.Properties["Trustee"].Value.ToString();
-                                    String strSendAString = resultR.Properties["AccessRights"].Value.ToString();
+                                    string strMailboxName = resultR.Properties["Identity"].Value.ToString();
+                                    string strUser = resultR.Properties["Trustee"].Value.ToString();
+                                    string strAccessRights = resultR.Properties["AccessRights"].Value.ToString();
                                     string strAccessType = resultR.Properties["AccessControlType"].Value.ToString();
                                     string strIsInherited = resultR.Properties["IsInherited"].Value.ToString();
                                     string strInherit = strIsInherited.Equals("False", StringComparison.OrdinalIgnoreCase) ? "0" : "1";
                                     string strAcType = strAccessType.Equals("Allow", StringComparison.OrdinalIgnoreCase) ? "0" : "1";
 
-                                    strUser = strUser.Replace("'", "''");
-                                    if (ObjDictMailbox.ContainsKey(strUser))
+                                    strMailboxName = strMailboxName.Replace("'", "''");
+                                    if (ObjDictMailbox.ContainsKey(strMailboxName))
                                     {
-                                        ObjDictMailbox.TryGetValue(strUser, out iMvalve);
+                                        ObjDictMailbox.TryGetValue(strMailboxName, out iMvalue);
                                     }
                                     else
                                     {
-                                        iMvalve = iMailBoxId++;
-                                        strSql = String.Format(@"INSERT INTO tblmailboxDetailExch ([MAILBOXNAME], [ID], [SCAN_ID], [SCAN_TIME]) VALUES( N'{0} ', {1}, {2},  N'{3} ')", strUser, iMvalve, sqlScanId, scan_time);
+                                        iMvalue = iMailBoxId++;
+                                        strSql = String.Format(@"INSERT INTO tblmailboxDetailExch ([MAILBOXNAME], [ID], [SCAN_ID], [SCAN_TIME]) VALUES( N'{0} ', {1}, {2},  N'{3} ')", strMailboxName, iMvalue, sqlScanId, scan_time);
                                         objDB.ExecuteQuery(strSql);
-                                        ObjDictMailbox.Add(strUser, iMvalve);
+                                        ObjDictMailbox.Add(strMailboxName, iMvalue);
                                     }
-                                    int sqlMailboxId = iMvalve;
-                                    strMailboxName = strMailboxName.Replace("'", "''");
-                                    if (ObjDictUsers.ContainsKey(strMailboxName))
+                                    int sqlMailboxId = iMvalue;
+                                    strUser = strUser.Replace("'", "''");
+                                    if (ObjDictUsers.ContainsKey(strUser))
                                     {
-                                        ObjDictUsers.TryGetValue(strMailboxName, out iUvalue);
+                                        ObjDictUsers.TryGetValue(strUser, out iUvalue);
                                     }
                                     else
                                     {
                                         iUvalue = iUserId++;
-                                        strSql = String.Format(@"INSERT INTO tblusersDetailExch ([USERS], [ID], [SCAN_ID], [SCAN_TIME]) VALUES( N'{0} ', {1}, {2},  N'{3} ')", strMailboxName, iUvalue, sqlScanId, scan_time);
+                                        strSql = String.Format(@"INSERT INTO tblusersDetailExch ([USERS], [ID], [SCAN_ID], [SCAN_TIME]) VALUES( N'{0} ', {1}, {2},  N'{3} ')", strUser, iUvalue, sqlScanId, scan_time);
                                         objDB.ExecuteQuery(strSql);
-                                        ObjDictUsers.Add(strMailboxName, iUvalue);
+                                        ObjDictUsers.Add(strUser, iUvalue);
                                     }
                                     int sqlUserId = iUvalue;
 
 
-                                    MailboxPermission mp = new MailboxPermission(strSendAString);
+                                    MailboxPermission mp = new MailboxPermission(strAccessRights);
                                     int intPermission = (int)mp.PermissionResult;
 
 
@@ -249,17 +249,17 @@ namespace ObveLix
                                     if (!(objDB.ExecuteQuery(strSql)))
                                     {
                                         m_bPreserveLocaldb = true;
-                                        List<string> q = new List<string>();
-                                        q.Add(strUser);
-                                        q.Add(strMailboxName);
-                                        q.Add(intPermission.ToString());
-                                        q.Add(strAcType);
-                                        q.Add(strInherit);
-                                        q.Add(string.Empty);
-                                        q.Add(string.Empty);
-                                        q.Add(string.Empty);
-                                        string L = "'" + string.Join("','", q) + "'";
-                                        m_objSqlitedb.InsertIntoDb("tblmainExch", L);
+                                        List<string> lstColValues = new List<string>();
+                                        lstColValues.Add(strMailboxName);
+                                        lstColValues.Add(strUser);
+                                        lstColValues.Add(intPermission.ToString());
+                                        lstColValues.Add(strAcType);
+                                        lstColValues.Add(strInherit);
+                                        lstColValues.Add(string.Empty);
+                                        lstColValues.Add(string.Empty);
+                                        lstColValues.Add(string.Empty);
+                                        string strColValues = "'" + string.Join("','", lstColValues) + "'";
+                                        m_objSqlitedb.InsertIntoDb("tblmainExch", strColValues);
                                     }
                                 }
                                 resultsR.Clear();
@@ -278,30 +278,30 @@ namespace ObveLix
                                 foreach (PSObject resultSob in resultsSob)
                                 {
                                     string strMailboxName = resultSob.Properties["Name"].Value.ToString().Replace("'", "''");
-                                    PSObject TestObjResult = resultSob.Properties["GrantSendOnBehalfTo"].Value as PSObject;
-                                    string strCheckResult = TestObjResult.ImmediateBaseObject.ToString();
+                                    PSObject objSendOnBehalfTo = resultSob.Properties["GrantSendOnBehalfTo"].Value as PSObject;
+                                    string strCheckResult = objSendOnBehalfTo.ImmediateBaseObject.ToString();
                                     string strDelegateUserName = string.Empty;
 
-                                    ArrayList TestArrayResult = (ArrayList)TestObjResult.ImmediateBaseObject;
+                                    ArrayList arrDelegates = (ArrayList)objSendOnBehalfTo.ImmediateBaseObject;
 
                                     string strIsInherited = "False";
                                     string strDenyAccess = "False";
                                     string strAccessRights = "SendBehalf";
-                                    foreach (object TestObjResult1 in TestArrayResult)
+                                    foreach (object objDelegate in arrDelegates)
                                     {
-                                        strDelegateUserName = TestObjResult1.ToString();
+                                        strDelegateUserName = objDelegate.ToString();
                                         if (ObjDictMailbox.ContainsKey(strMailboxName))
                                         {
-                                            ObjDictMailbox.TryGetValue(strMailboxName, out iMvalve);
+                                            ObjDictMailbox.TryGetValue(strMailboxName, out iMvalue);
                                         }
                                         else
                                         {
-                                            iMvalve = iMailBoxId++;
-                                            strSql = String.Format(@"INSERT INTO tblmailboxDetailExch ([MAILBOXNAME], [ID], [SCAN_ID], [SCAN_TIME]) VALUES( N'{0} ', {1}, {2},  N'{3} ')", strMailboxName, iMvalve, sqlScanId, scan_time);
+                                            iMvalue = iMailBoxId++;
+                                            strSql = String.Format(@"INSERT INTO tblmailboxDetailExch ([MAILBOXNAME], [ID], [SCAN_ID], [SCAN_TIME]) VALUES( N'{0} ', {1}, {2},  N'{3} ')", strMailboxName, iMvalue, sqlScanId, scan_time);
                                             objDB.ExecuteQuery(strSql);
-                                            ObjDictMailbox.Add(strMailboxName, iMvalve);
+                                            ObjDictMailbox.Add(strMailboxName, iMvalue);
                                         }
-                                        int sqlMailboxId = iMvalve;
+                                        int sqlMailboxId = iMvalue;
 
                                         strDelegateUserName = strDelegateUserName.Replace("'", "''");
                                         if (ObjDictUsers.ContainsKey(strDelegateUserName))
@@ -327,17 +327,17 @@ namespace ObveLix
                                         if (!(objDB.ExecuteQuery(strSql)))
                                         {
                                             m_bPreserveLocaldb = true;
-                                            List<string> q = new List<string>();
-                                            q.Add(strMailboxName);
-                                            q.Add(strDelegateUserName);
-                                            q.Add(intPermission.ToString());
-                                            q.Add(strAcType);
-                                            q.Add(strInherit);
-                                            q.Add(string.Empty);
-                                            q.Add(string.Empty);
-                                            q.Add(string.Empty);
-                                            string L = "'" + string.Join("','", q) + "'";
-                                            m_objSqlitedb.InsertIntoDb("tblmainExch", L);
+                                            List<string> lstColValues = new List<string>();
+                                            lstColValues.Add(strMailboxName);
+                                            lstColValues.Add(strDelegateUserName);
+                                            lstColValues.Add(intPermission.ToString());
+                                            lstColValues.Add(strAcType);
+                                            lstColValues.Add(strInherit);
+                                            lstColValues.Add(string.Empty);
+                                            lstColValues.Add(string.Empty);
+                                            lstColValues.Add(string.Empty);
+                                            string strColValues = "'" + string.Join("','", lstColValues) + "'";
+                                            m_objSqlitedb.InsertIntoDb("tblmainExch", strColValues);
                                         }
                                     }
                                 }
