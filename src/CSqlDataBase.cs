@@ -463,8 +463,7 @@ namespace ObveLix
             m_strErrMsg = "";
             // Serialises statements run through this instance; other methods on the same
             // connection do not take this lock.
-            object myLock = lockThis;
-            lock (myLock)
+            lock (lockThis)
             {
                 try
                 {
@@ -475,8 +474,7 @@ namespace ObveLix
                 catch (Exception ex)
                 {
                     m_strErrMsg = ex.Message;
-                    bool bSucceeded = false;
-                    return bSucceeded;
+                    return false;
                 }
                 return true;
             }

@@ -35,7 +35,7 @@ namespace ObveLix
             }
             catch (Exception ex)
             {
-                strError = ex.Message.ToString();
+                strError = ex.Message;
             }
             return false;
         }

@@ -18,7 +18,7 @@ namespace ObveLix
     {
         static IDictionary<string, Int32> ObjDictMailbox = new Dictionary<string, Int32>();
         static IDictionary<string, Int32> ObjDictUsers = new Dictionary<string, Int32>();
-        private static SQLiteHelper m_objSqlitedb = new ObveLix.SQLiteHelper();
+        private static SQLiteHelper m_objSqlitedb = new SQLiteHelper();
         static Int32 iMailBoxId = 1;
         static Int32 iUserId = 1;
 
@@ -45,8 +45,7 @@ namespace ObveLix
                 }
                 string strError = string.Empty;
                 string strSql = string.Empty;
-                DateTime unow = DateTime.Now;
-                string scan_time = unow.ToString("yyyy-MM-ddTHH:mm:ss");
+                string scan_time = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
                 Int32 sqlScanId = -1;
 
                 string strDatapass = Common.DecyptString(m_strDatabasePassword);
@@ -279,7 +278,6 @@ namespace ObveLix
                                 {
                                     string strMailboxName = resultSob.Properties["Name"].Value.ToString().Replace("'", "''");
                                     PSObject objSendOnBehalfTo = resultSob.Properties["GrantSendOnBehalfTo"].Value as PSObject;
-                                    string strCheckResult = objSendOnBehalfTo.ImmediateBaseObject.ToString();
                                     string strDelegateUserName = string.Empty;
 
                                     ArrayList arrDelegates = (ArrayList)objSendOnBehalfTo.ImmediateBaseObject;
@@ -360,10 +358,8 @@ namespace ObveLix
                     }
                     catch (Exception ex)
                     {
-                        string messge = string.Empty;
-                        messge = ex.StackTrace.ToString();
-                        objDB.WriteErrorLog1("StackTrace Exception :" + messge);
-                        strError = ex.Message.ToString();
+                        objDB.WriteErrorLog1("StackTrace Exception :" + ex.StackTrace);
+                        strError = ex.Message;
                         m_strError = strError;
                         objDB.WriteErrorLog(strError);
                         objDB.WriteErrorLog1(ex.ToString());

@@ -49,7 +49,6 @@ namespace ObveLix
         {
             try
             {
-                String _FilePath = Path.GetFullPath(@".\");
                 // A new empty file is always created; CreateFile replaces any file that already
                 // exists at dbName.
                 if (!File.Exists(dbName))
