@@ -52,7 +52,7 @@ namespace ObveLix
             MakeSQLConnection();
         }
 
-        #region EALobal
+        #region EAGlobal
 
         /// <summary>
         ///  Database connection constructor used in Exchange Auditor Global
@@ -72,7 +72,7 @@ namespace ObveLix
             // connect timeout is raised to 60 and queries use a command timeout of 0.
             MakeSQLConnection();
         }
-        #endregion EALobal
+        #endregion EAGlobal
 
         #region OpenDataBaseConnection()
         /// <summary>
