@@ -319,8 +319,8 @@ namespace ObveLix
                                         MailboxPermission mp = new MailboxPermission(strAccessRights);
                                         int intPermission = (int)mp.PermissionResult;
 
-                                        string strAcType = strIsInherited.Equals("False", StringComparison.OrdinalIgnoreCase) ? "0" : "1";
-                                        string strInherit = strDenyAccess.Equals("False", StringComparison.OrdinalIgnoreCase) ? "0" : "1";
+                                        string strAcType = strDenyAccess.Equals("False", StringComparison.OrdinalIgnoreCase) ? "0" : "1";
+                                        string strInherit = strIsInherited.Equals("False", StringComparison.OrdinalIgnoreCase) ? "0" : "1";
                                         strSql = String.Format(@"INSERT INTO tblmainExch ([MAILBOXID], [USERID], [PERM], [ACCESSTYPE], [INHERIT], [SCAN_ID] ,[SCAN_TIME]) VALUES({0}, {1}, {2}, {3}, {4}, {5}, N'{6}')", sqlMailboxId, sqlUserId, intPermission, strAcType, strInherit, sqlScanId, scan_time);
                                         if (!(objDB.ExecuteQuery(strSql)))
                                         {
